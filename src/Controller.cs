@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using VMDotNet;
 using System.Windows.Forms;
 using PluginReader.Properties;
 using System.Diagnostics;

@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using VMSGlobals;
-using VMVPDotNet;
 
 
 public interface IProcessCallback

@@ -194,7 +194,7 @@ namespace PluginReader
             btnRead.Text = ModelerServices._("Read");
 
             // center it
-            this.Location = new Point( (System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Width - this.Width) / 2, (System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height - this.Height) / 2);
+            this.Location = new System.Drawing.Point( (System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Width - this.Width) / 2, (System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height - this.Height) / 2);
 
             try
             {
