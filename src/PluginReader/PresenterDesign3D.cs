@@ -40,7 +40,7 @@ namespace PluginReader
             {
                 using (var form = new ReadDCMProgressBarForm())
                 {
-                    form.modelName = configResult.Filename;
+                    form.modelName = configResult.Filename ?? string.Empty;
                     form.bAllowUIToBeShown = true;
                     form.model2Load = new PresenterDesign3D();
                     form.model2Load.modelName = configResult.Filename;
@@ -130,6 +130,7 @@ namespace PluginReader
                         }
                         model.mainGroupName = currentConfig.MainGroup;
                         models.Add(sKey, model);
+                        lastSelectedModel = model;
                         #region surface filter
                         var assembly = Assembly.GetExecutingAssembly();
                         var currentPath = Path.GetDirectoryName(assembly.Location);
