@@ -91,8 +91,14 @@ namespace Controller
                 case ((int)NovapointPlugin.GROUP_TYPE.CORRIDORS): //5
                     result = NovapointPlugin.GROUP_TYPE.CORRIDORS;
                     break;
-                case 6:
+                case ((int)NovapointPlugin.GROUP_TYPE.AREAS):   //6
+                    result = NovapointPlugin.GROUP_TYPE.AREAS;
+                    break;
+                case ((int)NovapointPlugin.GROUP_TYPE.ASSEMBLY):    //7
                     result = NovapointPlugin.GROUP_TYPE.ASSEMBLY;
+                    break;
+                case ((int)NovapointPlugin.GROUP_TYPE.SOLID):   //8
+                    result = NovapointPlugin.GROUP_TYPE.SOLID;
                     break;
                 case ((int)NovapointPlugin.GROUP_TYPE.POINT):   //9
                     result = NovapointPlugin.GROUP_TYPE.POINT;

@@ -24,4 +24,21 @@ public class ConfigureTests
             string.Join(", ", PresenterDesign3D.currentConfig.groups.Select(g => g.name + " " + g.materialName + " " + g.type)));
         Assert.Contains("_name=\"Wall\" DrawOrder=\"0\" _materialName=\"Brick\" _cutMode=\"NO_CUT\" _type=\"SOLID\" _selected=\"True\"", config);
     }
+
+    [Fact]
+    public void TheGroupDialogGivesEachGroupTypeBackAsItWentIn()
+    {
+        Harness.Reset();
+        var model = Harness.Build("Roads/Road A");
+        var types = model.groups.OrderBy(g => g.name).Select(g => g.name + " " + g.type).ToList();
+        Assert.Contains("Parking AREAS", types);
+        Assert.Contains("Wall SOLID", types);
+
+        Harness.OnUi(() =>
+        {
+            Harness.When<Controller.Dialog>(d => Harness.Click(d, "btnOk"));
+            Assert.True(PresenterDesign3D.ConfigDialog());
+        });
+        Assert.Equal(types, PresenterDesign3D.currentConfig.groups.OrderBy(g => g.name).Select(g => g.name + " " + g.type));
+    }
 }

@@ -58,4 +58,24 @@ public class IteratorTests
         Assert.Equal("Riverside/Riverside/Roads/Road A", model.getNextTaskGroup());
         Assert.Null(model.getNextTaskGroup());
     }
+
+    [Fact]
+    public void EachAreaGetsItsOwnInfoIndex()
+    {
+        var ring = "<polyline><vertex x='0' y='0'/><vertex x='1' y='0'/><vertex x='0' y='1'/></polyline>";
+        Harness.Model("<feature id='N00000006000000000001001' type='P1'><multi><bounded>" + ring + "</bounded></multi></feature>"
+            + "<feature id='N00000006010000000001001' type='P2'><multi><bounded>" + ring + "</bounded></multi></feature>");
+        var model = Harness.Build();
+
+        string info = "", name = "", guid = "", material = "";
+        var type = GROUP_TYPE.NOT_INITIALIZED;
+        while (model.getNextInfo(ref info, ref name, ref guid, ref type))
+            ;
+        int infoIndex = -1, groupIndex = 0;
+        var cutMode = CUT_MODE.NO_CUT;
+        var indexes = new List<int>();
+        while (model.getNextArea(ref infoIndex, ref groupIndex, ref material, ref cutMode) != null)
+            indexes.Add(infoIndex);
+        Assert.Equal(new[] { 0, 1 }, indexes);
+    }
 }

@@ -1542,6 +1542,7 @@ namespace PluginReader
                 sGUID = area.GeoGUID;
                 groupType = GROUP_TYPE.AREAS;
                 areaInfos[index] = infoIndex;
+                area.index = index;
                 iteratorIndex++;
                 infoIndex++;
                 return true;
