@@ -1,8 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using NovapointPlugin;
 using PluginReader;
+using Vianova.Novapoint.Service;
 using Xunit;
 
 public class BuildTests
@@ -12,7 +14,7 @@ public class BuildTests
     {
         Harness.Reset();
         Harness.MaterialMap("<VM-MAP><surfacetype id='105'>Road surface</surfacetype></VM-MAP>");
-        var model = Harness.Build("Roads/Road A");
+        var model = Harness.Build("Filename;Roads/Road A");
 
         Assert.Equal(new[] { "Road surface" }, model.surfaces.Select(s => s.FeatureTypeName));
         Assert.Equal(new[] { "Existing terrain", "Wall", "Bridge deck", "Bridge deck", "Terrain grid" }, model.meshes3d.Select(s => s.FeatureTypeName));
@@ -51,5 +53,72 @@ public class BuildTests
         });
         Assert.Equal("Failed to get appearance of 'Red'", message());
         Assert.Equal("Could not read task 'Work'", PresenterDesign3D.LastErrorMessage);
+    }
+
+    [Fact]
+    public void ABulgeBecomesArcPointsTurningItsWay()
+    {
+        foreach (var bulge in new[] { 1.0, -1.0 })
+        {
+            var points = ArcUtil.BulgeToArc(new PolylineVertex { X = 0, Y = 20, Bulge = bulge }, new PolylineVertex { X = 10, Y = 20 }).GetGeomtry();
+            Assert.Equal(11, points.Count);
+            Assert.All(points, p => Assert.Equal(5, Math.Sqrt((p.x - 5) * (p.x - 5) + (p.y - 20) * (p.y - 20)), 4));
+            Assert.Equal(new[] { 0.0, 5, 10 }, new[] { points[0].x, points[5].x, points[10].x }.Select(x => Math.Round(x, 4)));
+            Assert.Equal(20 - 5 * bulge, points[5].y, 4);
+        }
+    }
+
+    [Fact]
+    public void GridCellsGiveTrianglesOfTheirHeightsAndTinsBelowMinus10000AreLeftOut()
+    {
+        Harness.Model("<feature id='N00000008000000000001001' type='Grid'><multi><grid x='10' y='20' dx='1' dy='0' size='2' rows='2' columns='3'>1 2 3 4 5 -9999</grid></multi></feature>"
+            + Harness.Tin("N00000008010000000001001", "Deep", "", "-20000") + Harness.Tin("N00000008020000000001001", "Tin"));
+        var model = Harness.Build();
+
+        Assert.Equal(new[] { "Grid", "Tin" }, model.surfaces.Select(s => s.FeatureTypeName));
+        var grid = model.surfaces[0];
+        Assert.Equal(new[] { "0 1 3", "4 1 3", "1 2 4" }, grid.triangles.Select(t => t.v1 + " " + t.v2 + " " + t.v3));
+        var corner = ((Point)grid.trianglePoints[4]).point;
+        Assert.Equal(new[] { 5.0, 12, 22, 5 }, new[] { grid.trianglePoints.Count, corner.x, corner.y, corner.z });
+    }
+
+    [Fact]
+    public void APointGroupWithoutASymbolTextureIsDropped()
+    {
+        Harness.Model("<feature id='N00000009000000000001001' type='Sign'><render Material='Sign'/><multi><point x='1' y='2' z='3'/></multi></feature>");
+        var model = Harness.Build();
+
+        int infoIndex = 0, groupIndex = 0;
+        string material = "";
+        Assert.Empty(model.groups);
+        Assert.Null(model.getNextMaterial());
+        Assert.Null(model.getNextPointFeature(ref infoIndex, ref groupIndex, ref material));
+    }
+
+    [Fact]
+    public void CanImportFromARunningNovapointNoOlderThanTheBuildThatMaterialMapNames()
+    {
+        Harness.Reset();
+        Assert.False(Controller.Controller.CanImportFromNovapoint());
+
+        var exe = Path.Combine(Harness.Folder, "NovapointBase");
+        File.Copy("/bin/sleep", exe, true);
+        using (var novapoint = Process.Start(exe, "60"))
+        {
+            try
+            {
+                Assert.True(Controller.Controller.CanImportFromNovapoint());
+                Harness.Reset();
+                Harness.MaterialMap("<VM-MAP/>");
+                Assert.True(Controller.Controller.CanImportFromNovapoint());
+                Harness.Reset();
+                Harness.MaterialMap("<VM-MAP><NovapointBuildPartVersion>5</NovapointBuildPartVersion></VM-MAP>");
+                Assert.False(Controller.Controller.CanImportFromNovapoint());
+            }
+            finally
+            {
+                novapoint.Kill();
+            }
+        }
     }
 }

@@ -39,12 +39,17 @@ static class Harness
         Environment.SetEnvironmentVariable("NOVAPOINT_MODEL", model == null ? null : Path.Combine(Folder, model));
     }
 
-    // a model whose one task, Work, holds these features
-    public static void Model(string features, string binder = "")
+    // a model whose first task, Work, holds these features
+    public static void Model(string features)
+    {
+        WriteModel(features);
+        Reset("test-model.xml");
+    }
+
+    public static void WriteModel(string features)
     {
         File.WriteAllText(Path.Combine(Folder, "test-model.xml"),
-            "<model name='M' binder='" + binder + "'><task name='Work' guid='g1'>" + features + "</task><task name='Other' guid='g2'/></model>");
-        Reset("test-model.xml");
+            "<model name='M' binder='B'><task name='Work' guid='g1'>" + features + "</task><task name='Other' guid='g2'/></model>");
     }
 
     public static string Tin(string id, string type, string render = "", string z = "0")
@@ -53,13 +58,13 @@ static class Harness
             + "'/><vertex x='1' y='0' z='0'/><vertex x='0' y='1' z='0'/></tin></multi></feature>";
     }
 
-    // reads task Work with a build, as the modeler does, and answers the model that it hands over
-    public static PresenterDesign3D Build(string task = "Work")
+    // builds with this configuration, as the modeler does, and answers the model that it hands over
+    public static PresenterDesign3D Build(string config = "Filename;Work")
     {
         PresenterDesign3D model = null;
         OnUi(() =>
         {
-            Xunit.Assert.True(PresenterDesign3D.setConfiguration("Filename;" + task, true), PresenterDesign3D.LastErrorMessage);
+            Xunit.Assert.True(PresenterDesign3D.setConfiguration(config, true), PresenterDesign3D.LastErrorMessage);
             model = PresenterDesign3D.lastSelectedModel;
         });
         return model;

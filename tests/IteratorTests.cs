@@ -10,7 +10,7 @@ public class IteratorTests
     public void BuildHandsTheTaskToTheModelerThroughTheIterators()
     {
         Harness.Reset();
-        var model = Harness.Build("Roads/Road A");
+        var model = Harness.Build("Filename;Roads/Road A");
 
         string info = "", name = "", guid = "", material = "";
         var type = GROUP_TYPE.NOT_INITIALIZED;
@@ -77,5 +77,31 @@ public class IteratorTests
         while (model.getNextArea(ref infoIndex, ref groupIndex, ref material, ref cutMode) != null)
             indexes.Add(infoIndex);
         Assert.Equal(new[] { 0, 1 }, indexes);
+    }
+
+    [Fact]
+    public void SurfacesComeInCutModePhasesAndMeshesAsNotUsed()
+    {
+        var names = new[] { "N", "C", "W", "U", "M" };
+        Harness.Model(string.Concat(names.Select((n, i) => Harness.Tin("N" + (100 + 10 * i).ToString("D10") + "0000000001001", n, "<render Material='" + n + "'/>"))));
+        Harness.MaterialMap("<VM-MAP><surfacetype id='100'/><surfacetype id='110'/><surfacetype id='120'/><surfacetype id='130'/></VM-MAP>");
+        var config = PresenterDesign3D.currentConfig;
+        config.Filename = "Work";
+        var modes = new[] { CUT_MODE.NO_CUT, CUT_MODE.CUT, CUT_MODE.WELD, CUT_MODE.CUT, CUT_MODE.NO_CUT };
+        for (int i = 0; i < names.Length; i++)
+            config.groups.Add(new MgdPluginGroup(names[i], names[i], modes[i], GROUP_TYPE.SURFACE, names[i] != "U", 0));
+        var model = Harness.Build(PresenterDesign3D.getConfiguration());
+
+        foreach (var mesh in new[] { false, true })
+        {
+            int infoIndex = 0, groupIndex = 0;
+            string material = "";
+            var cutMode = CUT_MODE.NO_CUT;
+            var items = new List<string>();
+            VMESurface s;
+            while ((s = model.getNextMeshOrSurface(mesh, ref infoIndex, ref groupIndex, ref material, ref cutMode)) != null)
+                items.Add(s.FeatureTypeName + " " + cutMode);
+            Assert.Equal(mesh ? new[] { "M NOT_USED" } : new[] { "N INSERT_FOR_CUTTING", "C CUT_DONT_INSERT", "W WELD_DONT_INSERT", "C NO_CUT", "W NO_CUT" }, items);
+        }
     }
 }
