@@ -1,4 +1,5 @@
-// Stand-in for the Novapoint DCM API's geometry classes (Vianova.Novapoint.Service.Geometry).
+// Stand-in for the Novapoint DCM API's geometry classes (Vianova.Novapoint.Service.Geometry) and the feature
+// info that its feature calls hand back (Vianova.Novapoint.Service.Commands).
 using System.Collections.Generic;
 
 namespace Vianova.Novapoint.Service.Geometry
