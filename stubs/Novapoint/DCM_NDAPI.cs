@@ -184,7 +184,8 @@ namespace Vianova.Novapoint.NDAPI
                     tin.Indexes = e.GetAttribute("indexes").Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToList();
                     return tin;
                 case "bounded":
-                    return new NDAPI_BoundedSurface { OuterRing = Parts(e)[0], InnerRings = Parts(e).Skip(1).ToList() };
+                    var rings = Parts(e);
+                    return new NDAPI_BoundedSurface { OuterRing = rings[0], InnerRings = rings.Skip(1).ToList() };
                 case "solid":
                     return new NDAPI_BoundedSolid { Boundaries = Parts(e) };
                 case "extrusion":
