@@ -780,6 +780,8 @@ namespace Controller
                     if (!model2load.NovapointRead(modelName, false, this))
                     {
                         MessageBox.Show("Error: " + PluginReader.PresenterDesign3D.LastErrorMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                        Enabled = true;
+                        lblProgress.Visible = progressBar1.Visible = false;
                         return false;
                     }
 
@@ -1011,20 +1013,20 @@ namespace Controller
                 case 2:  //Material
                     cntxMenuCheckAll.Enabled = false;
                     cntxMenuUnCheckAll.Enabled = false;
-                    cntxMenuSetSameMaterial.Enabled = false;
+                    cntxMenuSetSameMaterial.Enabled = true;
                     cntxMenuSetSameCutMode.Enabled = false;
                     break;
                 case 3:
                     cntxMenuCheckAll.Enabled = false;
                     cntxMenuUnCheckAll.Enabled = false;
-                    cntxMenuSetSameMaterial.Enabled = true;
-                    cntxMenuSetSameCutMode.Enabled = false;
+                    cntxMenuSetSameMaterial.Enabled = false;
+                    cntxMenuSetSameCutMode.Enabled = SupportsCutMode;
                     break;
                 case 4:
                     cntxMenuCheckAll.Enabled = false;
                     cntxMenuUnCheckAll.Enabled = false;
                     cntxMenuSetSameMaterial.Enabled = false;
-                    cntxMenuSetSameCutMode.Enabled = true;
+                    cntxMenuSetSameCutMode.Enabled = false;
                     break;
             }
         }
@@ -1034,7 +1036,7 @@ namespace Controller
             if (mouseLocation == null)
                 return;
             int colindex = mouseLocation.ColumnIndex;
-            if (colindex == 0)
+            if (colindex == 0 || colindex == 1)
                 checkAllSelected(true);
         }
 
@@ -1066,7 +1068,7 @@ namespace Controller
             if (mouseLocation == null)
                 return;
             int colindex = mouseLocation.ColumnIndex;
-            if (colindex == 0)
+            if (colindex == 0 || colindex == 1)
                 checkAllSelected(false);
         }
 

@@ -42,6 +42,53 @@ public class BuildTests
     }
 
     [Fact]
+    public void TopLevelTinsAndPolylinesKeepTheirAttributesAndRenderInfos()
+    {
+        Harness.Model(Harness.Tin("N00000005000000000001001", "Ground", "<attribute name='Name' value='Field'/><render Material='Grass'/>").Replace("<multi>", "").Replace("</multi>", "")
+            + "<feature id='N00000005010000000001001' type='Ditch'><render Material='Water'/><polyline><vertex x='0' y='0'/><vertex x='1' y='0'/></polyline></feature>");
+        var model = Harness.Build();
+
+        string info = "", name = "", guid = "";
+        var type = GROUP_TYPE.NOT_INITIALIZED;
+        Assert.True(model.getNextInfo(ref info, ref name, ref guid, ref type));
+        Assert.Contains("Name: Field", info);
+        Assert.Equal(new[] { "Ground Grass", "Ditch Water" }, model.groups.Select(g => g.name + " " + g.materialName));
+    }
+
+    class ShrinkingTask : IProcessCallback
+    {
+        public void ReportProgress(int val, int nTotal)
+        {
+            Harness.WriteModel(Harness.Tin("N00000005000000000001001", "A"));
+        }
+
+        public void SetText(string text)
+        {
+        }
+
+        public bool IsAborting { get { return false; } }
+    }
+
+    [Fact]
+    public void ATaskIsReadOnceEvenWhenTheBulkReadAnswersFewerFeaturesThanTheIdList()
+    {
+        Harness.Model(Harness.Tin("N00000005000000000001001", "A") + Harness.Tin("N00000005010000000001001", "B"));
+        var model = new PresenterDesign3D();
+        Assert.True(model.NovapointRead("Work", true, new ShrinkingTask()));
+        Assert.Equal(new[] { "A" }, model.surfaces.Select(s => s.FeatureTypeName));
+    }
+
+    [Fact]
+    public void ATaskIsFoundByItsFolderPath()
+    {
+        File.WriteAllText(Path.Combine(Harness.Folder, "test-model.xml"), "<model name='M' binder='B'><folder name='A'><task name='T' guid='a'>"
+            + Harness.Tin("N00000005000000000001001", "InA") + "</task></folder><folder name='B'><task name='T' guid='b'>"
+            + Harness.Tin("N00000005000000000001001", "InB") + "</task></folder></model>");
+        Harness.Reset("test-model.xml");
+        Assert.Equal("InB", Harness.Build("Filename;B/T").surfaces.Single().FeatureTypeName);
+    }
+
+    [Fact]
     public void ARenderValueThatCannotBeReadFailsTheBuild()
     {
         Harness.Model(Harness.Tin("N00000005000000000001001", "Red", "<render Material='Red' Color='NOTACOLR'/>"));

@@ -16,15 +16,31 @@ public class ConfigureTests
     public void ConfigureReadsTheChosenTaskIntoTheConfiguration()
     {
         Harness.Reset();
+        Exception progressError = null;
         Harness.OnUi(() =>
         {
-            Harness.When<ReadDCMProgressBarForm>(f => Harness.Click(f, "btnRead"));
+            Harness.When<ReadDCMProgressBarForm>(f =>
+            {
+                Control.CheckForIllegalCrossThreadCalls = true;
+                var worker = new Thread(() =>
+                {
+                    try { f.SetProgressVal(0); }
+                    catch (Exception e) { progressError = e; }
+                });
+                worker.Start();
+                while (worker.IsAlive)
+                    Application.DoEvents();
+                Control.CheckForIllegalCrossThreadCalls = false;
+                Harness.Click(f, "btnRead");
+            });
             Harness.When<Controller.Dialog>(d => Harness.Click(d, "btnOk"));
             Assert.True(PresenterDesign3D.ConfigDialog());
         });
+        Assert.Null(progressError);
 
         var config = PresenterDesign3D.getConfiguration();
         Assert.StartsWith("Filename;Roads/Road A|Main group;Riverside/Riverside/Roads/Road A|Description;Roads/Road A|GroupData;", config);
+        Assert.DoesNotContain('\0', config);
         Assert.Equal("Bridge deck Concrete SOLID, Centerline Paint BREAKLINE, Existing terrain Grass SURFACE, Fence Default BREAKLINE, "
             + "Kerb Concrete BREAKLINE, Label Paint OTHER_GROUP, Lamp_lamp Lamp POINT, Parking Gravel SURFACE, Road surface Asphalt SURFACE, "
             + "Terrain grid Grass SURFACE, Wall Brick SOLID",
@@ -129,7 +145,7 @@ public class ConfigureTests
         config.Filename = "Roads/Road A";
         config.MainGroup = "Riverside/Roads/Road A";
         config.Description = "Road A";
-        config.groups.Add(new MgdPluginGroup("Kerb", "Concrete", CUT_MODE.WELD, GROUP_TYPE.BREAKLINE, false, 3));
+        config.groups.Add(new MgdPluginGroup("Kerb & gutter", "Concrete", CUT_MODE.WELD, GROUP_TYPE.BREAKLINE, false, 3));
         var text = PresenterDesign3D.getConfiguration();
         var model = new PresenterDesign3D();
         Harness.Reset();
@@ -137,7 +153,7 @@ public class ConfigureTests
 
         Assert.True(PresenterDesign3D.setConfiguration(text, false));
         Assert.Equal(text, PresenterDesign3D.getConfiguration());
-        Assert.Equal("Group Kerb (Concrete , WELD , BREAKLINE , NOT SELECTED 0)", PresenterDesign3D.currentConfig.groups.Single().ToString());
+        Assert.Equal("Group Kerb & gutter (Concrete , WELD , BREAKLINE , NOT SELECTED 0)", PresenterDesign3D.currentConfig.groups.Single().ToString());
         Assert.Same(model, PresenterDesign3D.lastSelectedModel);
 
         Assert.False(PresenterDesign3D.setConfiguration("Filename;Work|GroupData;<DcmConfiguration", false));
@@ -154,5 +170,37 @@ public class ConfigureTests
         Harness.Reset();
         Harness.OnUi(() => Assert.False(PresenterDesign3D.setConfiguration("Filename;Roads/Road C", true)));
         Assert.Equal("Could not read task 'Roads/Road C'", PresenterDesign3D.LastErrorMessage);
+
+        Harness.Reset();
+        Func<string> message = null;
+        bool usable = false;
+        Harness.OnUi(() =>
+        {
+            Harness.When<ReadDCMProgressBarForm>(f => Harness.Click(f, "btnRead"));
+            Harness.When<Controller.Dialog>(d =>
+            {
+                Environment.SetEnvironmentVariable("NOVAPOINT_MODEL", null);
+                message = Harness.WhenMessageBox();
+                Harness.Click(d, "buttonFileSelect");
+                usable = d.Enabled && !d.progressBar1.Visible;
+                d.DialogResult = DialogResult.Cancel;
+            });
+            Assert.False(PresenterDesign3D.ConfigDialog());
+        });
+        Assert.Equal("Error: Could not get task list from Novapoint, error code: -1", message());
+        Assert.True(usable);
+
+        Harness.Model(Harness.Tin("N00000005000000000001001", "Red"));
+        Harness.OnUi(() =>
+        {
+            Harness.When<ReadDCMProgressBarForm>(f =>
+            {
+                File.WriteAllText(Path.Combine(Harness.Folder, "test-model.xml"), "<model");
+                message = Harness.WhenMessageBox();
+                Harness.Click(f, "btnRead");
+            });
+            Assert.False(PresenterDesign3D.ConfigDialog());
+        });
+        Assert.StartsWith("Error: ", message());
     }
 }

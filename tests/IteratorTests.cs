@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using NovapointPlugin;
 using PluginReader;
@@ -51,12 +52,17 @@ public class IteratorTests
             items.Add(p.FeatureTypeName + " " + groupIndex + " " + material + " " + infoIndex + " " + p.mLocation.x);
         Assert.Equal(new[] { "Terrain grid 4 Grass INSERT_FOR_CUTTING 0 4", "Road surface 5 Asphalt INSERT_FOR_CUTTING 1 2",
             "Bridge deck 7 Concrete INSERT_FOR_CUTTING 2 1", "Bridge deck 7 Concrete INSERT_FOR_CUTTING 3 1", "Wall 8 Brick INSERT_FOR_CUTTING 4 2",
-            "Existing terrain 10  INSERT_FOR_CUTTING 5 1", "Kerb 2 Concrete 6 13", "Centerline 3 Paint 7 3", "Fence 9  8 2",
+            "Existing terrain 10 Grass INSERT_FOR_CUTTING 5 1", "Kerb 2 Concrete 6 13", "Centerline 3 Paint 7 3", "Fence 9  8 2",
             "Parking 6 Default NO_CUT 9 4", "Lamp_lamp 1 Lamp 10 5", "Lamp_lamp 1 Lamp 11 15" }, items);
 
         Assert.Equal(new[] { -2, -1, 0, 4 }, new[] { "Concrete", "Default", "Lamp", "Brick" }.Select(model.getMaterialIndex));
         Assert.Equal("Riverside/Riverside/Roads/Road A", model.getNextTaskGroup());
         Assert.Null(model.getNextTaskGroup());
+
+        File.WriteAllText(Path.Combine(Harness.Folder, "test-model.xml"), "<model name='M' binder='B'><folder name='F'><task name='T' guid='f'>"
+            + Harness.Tin("N00000005000000000001001", "Red") + "</task></folder></model>");
+        Harness.Reset("test-model.xml");
+        Assert.Equal("B/M/F/T", Harness.Build("Filename;F/T").getNextTaskGroup());
     }
 
     [Fact]

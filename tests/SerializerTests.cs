@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using NovapointPlugin;
 using VdcModuleCommon;
@@ -15,6 +16,7 @@ public class SerializerTests
         public Color color;
         public float scale;
         public List<string> tags = new List<string>();
+        public List<CUT_MODE> modes = new List<CUT_MODE>();
         [NoSerialize]
         public int cached;
         [NonSerialized]
@@ -68,7 +70,7 @@ public class SerializerTests
     {
         var xml = GenericsSerializer.ToXmlString(new Settings
         {
-            mode = CUT_MODE.WELD, color = Color.FromArgb(0x80, 1, 2, 0xff), scale = 2.5f, tags = { "a", "b" }, cached = 1, transient = 2
+            mode = CUT_MODE.WELD, color = Color.FromArgb(0x80, 1, 2, 0xff), scale = 2.5f, tags = { "a", "b" }, modes = { CUT_MODE.CUT }, cached = 1, transient = 2
         });
         Assert.Contains("mode=\"WELD\" color=\"800102ff\" scale=\"2.5\"", xml);
         Assert.DoesNotContain("cached", xml);
@@ -79,7 +81,13 @@ public class SerializerTests
         Assert.Equal(Color.FromArgb(0x80, 1, 2, 0xff), loaded.color);
         Assert.Equal(2.5f, loaded.scale);
         Assert.Equal(new[] { "a", "b" }, loaded.tags);
+        Assert.Equal(CUT_MODE.CUT, loaded.modes.Single());
         Assert.Equal(new[] { 0, 0 }, new[] { loaded.cached, loaded.transient });
+
+        var doc = new XmlDocument();
+        doc.LoadXml(xml);
+        GenericsSerializer.LoadXmlNode(doc.DocumentElement, typeof(Settings), loaded);
+        Assert.Equal(new[] { "a", "b" }, loaded.tags);
     }
 
     [Fact]

@@ -206,7 +206,7 @@ namespace PluginReader
                 string[] cfgs = strcfg.Split(new char[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var item in cfgs)
                 {                    
-                    string[] kv = item.Split(';');
+                    string[] kv = item.Split(new char[] { ';' }, 2);
                     if (kv.Length == 0)
                         continue;
                     else if (kv[0].Replace(" ", "").ToLower() == "groupdata" && !string.IsNullOrEmpty(kv[1]))
@@ -226,7 +226,7 @@ namespace PluginReader
                 foreach (var item in cfgs)
                 {
                     FieldInfo f;
-                    string[] kv = item.Split(';');
+                    string[] kv = item.Split(new char[] { ';' }, 2);
                     if (kv.Length == 0)
                         continue;
                     else
@@ -328,7 +328,7 @@ namespace PluginReader
 
             if (strBinderPath != null && strBinderPath.Length > 0)
             {
-                string curTaskPath = strBinderPath + "/" + modelName;
+                string curTaskPath = rootTaskType.Name + "/" + modelName;
                 List<int> indexRemoved = new List<int>();
                 for (int i = 0; i < filteredTaskGroup.Count; i++)
                 {
@@ -461,7 +461,7 @@ namespace PluginReader
 
                         ret_list = new List<FeatureInfo>();
                         ret = NDAPI.Instance.GetAllFeatureWithRenderInfo(taskType.GUID, true, true, true, ref ret_list);
-                        currentBatch = ret_list.Count;
+                        currentBatch = maxRead;
                         if (ret != 0)
                         {
                             LastErrorMessage = "Could not get feature information of multiple objects";
@@ -753,6 +753,7 @@ namespace PluginReader
                             lastVertex = thisVertex;
                         }
                     }
+                    brk.renderAttrs = renderAttrs;
                     brk.SetTypeInformation(attributes[1].Value, geoType);
                     for (var i = 0; i < attributes.Count; i++)
                         brk.featureData.Add(attributes[i].Key, attributes[i].Value);
@@ -1204,12 +1205,15 @@ namespace PluginReader
                 case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.TINSURFACE:
                     {
                         var tinSurface = new VMESurface();
+                        tinSurface.renderAttrs = renderAttrs;
                         tinSurface.SetFeatureTypeId(featureInfo);
                         var tinsurf = geom as NDAPI_TinSurface;
                         var indexes = tinsurf.Indexes;
                         var vertexes = tinsurf.Vertexes;
                         int count = indexes.Count;
                         tinSurface.SetTypeInformation(attributes[1].Value, geoType);
+                        for (var i = 0; i < attributes.Count; i++)
+                            tinSurface.featureData.Add(attributes[i].Key, attributes[i].Value);
                         if (bPIDInFeature)
                             tinSurface.SetGeoGUID(attributes[4].Value);
                         for (int i = 0; i < count; i += 3)
@@ -1285,7 +1289,8 @@ namespace PluginReader
                 }
                 if (task.Type == TaskType.TaskType_Type.CATEGORY)
                 {
-                    result = FindTask(path + task.Name + "/", task as TaskType, subName);
+                    if (path.StartsWith(task.Name + "/"))
+                        result = FindTask(path.Substring(task.Name.Length + 1), task as TaskType, subName);
                     if (result != null)
                         return result;
 

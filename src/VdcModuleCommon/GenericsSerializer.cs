@@ -42,7 +42,7 @@ namespace VdcModuleCommon
             XmlTextWriter xtw = new XmlTextWriter(ms, new UTF8Encoding(false));
             doc.Save(xtw);
             xtw.Flush();
-            return Encoding.UTF8.GetString(ms.GetBuffer());
+            return Encoding.UTF8.GetString(ms.ToArray());
 
         }
   
@@ -129,10 +129,12 @@ namespace VdcModuleCommon
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             ns.Add("", "");
             XmlSerializer x = new XmlSerializer(o.GetType());
-            TextWriter fs = new StreamWriter(file);
-            x.Serialize(fs, o, ns);
-            fs.Flush();
-            fs.Close();
+            using (TextWriter fs = new StreamWriter(file))
+            {
+                x.Serialize(fs, o, ns);
+                fs.Flush();
+                fs.Close();
+            }
         }
 
         public static object LoadXml2(string fileName, Type type)
@@ -140,10 +142,12 @@ namespace VdcModuleCommon
             XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
             ns.Add("", "");
             XmlSerializer x = new XmlSerializer(type);
-            TextReader r = new StreamReader(fileName);
-            object ress = x.Deserialize(r);
-            r.Close();
-            return ress;
+            using (TextReader r = new StreamReader(fileName))
+            {
+                object ress = x.Deserialize(r);
+                r.Close();
+                return ress;
+            }
         }
 
       
@@ -773,6 +777,8 @@ namespace VdcModuleCommon
 
                             if (iList == null)
                                 continue;
+                            if (bGet && appendNew)
+                                iList.Clear();
 
                             /* pefrorm data type check */
                             if (IsSimpleDataType(type))
@@ -811,7 +817,7 @@ namespace VdcModuleCommon
                                 {
                                     // damn, .net 1.1 is still not completely save breaking bug by bug :(
                                     if (step.IsSimpleDataType)
-                                        element = Convert.ChangeType(element, type);
+                                        element = type.IsEnum ? Enum.Parse(type, (string)element, true) : Convert.ChangeType(element, type);
                                     if (appendNew == false)
                                         iList[i] = element;
                                     else

@@ -61,9 +61,11 @@ namespace PluginReader
 
         void m_oWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if(e.Cancelled)
+            if(e.Cancelled || e.Error != null)
             {
                 DialogResult = DialogResult.Cancel;
+                if (e.Error != null)
+                    PresenterDesign3D.LastErrorMessage = e.Error.Message;
                 if (model2Load != null && !string.IsNullOrEmpty(PresenterDesign3D.LastErrorMessage))
                 {
                     MessageBox.Show("Error: " + PresenterDesign3D.LastErrorMessage, "Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -295,6 +297,11 @@ namespace PluginReader
 
         public void SetProgressVal(int curVal)
         {
+            if (this.progressBar1.InvokeRequired)
+            {
+                this.progressBar1.Invoke(new Action(() => SetProgressVal(curVal)));
+                return;
+            }
             if (curVal < this.progressBar1.Maximum)
             {
                 this.desc_text.Text = String.Format("{0} of {1}", curVal + 1, progressBar1.Maximum);

@@ -83,7 +83,9 @@ namespace VdcModuleCommon
 
         public override string ToString()
         {
-            return "CurrentPath = " + CurrentPath + " Flags = " + Flags + " CurrentStep = " + StepInfo(level);
+            int i = level;
+            if (i == -1) i = 0;
+            return "CurrentPath = " + CurrentPath + " Flags = " + Flags + " CurrentStep = " + StepInfo(i);
         }
 
 
