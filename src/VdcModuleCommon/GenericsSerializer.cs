@@ -133,7 +133,6 @@ namespace VdcModuleCommon
             {
                 x.Serialize(fs, o, ns);
                 fs.Flush();
-                fs.Close();
             }
         }
 
@@ -145,7 +144,6 @@ namespace VdcModuleCommon
             using (TextReader r = new StreamReader(fileName))
             {
                 object ress = x.Deserialize(r);
-                r.Close();
                 return ress;
             }
         }
