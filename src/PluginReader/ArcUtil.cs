@@ -44,20 +44,17 @@ namespace PluginReader
         {
                          
             {
-                Vianova.Novapoint.Service.PolylineVertex polylineVertex1 = polylineVertEnd;
-                Vianova.Novapoint.Service.PolylineVertex polylineVertex2 = polylineVertStart;
-                
-                double x1 = polylineVertex2.X;
-                double y1 = polylineVertex2.Y;
-                double x2 = polylineVertex1.X;
-                double y2 = polylineVertex1.Y;
+                double x1 = polylineVertStart.X;
+                double y1 = polylineVertStart.Y;
+                double x2 = polylineVertEnd.X;
+                double y2 = polylineVertEnd.Y;
 
                 if (y1 == y2)
                     y2 += y1 * 1.0E-07;
                 if (x1 == x2)
                     x2 += x1 * 1.0E-07;
 
-                double bulge = polylineVertex2.Bulge;//Math.Tan(angel/4);
+                double bulge = polylineVertStart.Bulge;//Math.Tan(angel/4);
 
                 double ac = 4.0 * Math.Atan(Math.Abs(bulge));
                 double bc = Math.Sqrt((x2 - x1) * (x2 - x1) + (y2 - y1) * (y2 - y1));//length

@@ -719,7 +719,7 @@ namespace PluginReader
         private void ExtractGeometry(FeatureInfo featureInfo)
         {
             var geom = featureInfo.Geom;
-            var geoType = (Vianova.Novapoint.Service.Geometry.GeometryType)geom.Type;
+            var geoType = (GeometryType)geom.Type;
             var attributes = featureInfo.Attributes;
             var renderAttrs = featureInfo.RenderInfos;
             // Check if the featurePID is in the feature atrributes
@@ -728,25 +728,21 @@ namespace PluginReader
                 bPIDInFeature = true;
             switch (geoType)
             {
-                case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.POLYLINE:
+                case GeometryType.POLYLINE:
                     var line = geom as NDAPI_Polyline;
 
                     var brk = new VMEBreakline();
                     {
                         PolylineVertex lastVertex = new PolylineVertex();
-                        foreach (PolylineVertex vertex in line.Vertices)
+                        foreach (PolylineVertex thisVertex in line.Vertices)
                         {
-                            var thisVertex = vertex;
                             const double EPSILON = 0.001;
                             if (Math.Abs(lastVertex.Bulge) > EPSILON)
                             {
                                 ArcUtil arc = ArcUtil.BulgeToArc(lastVertex, thisVertex);
                                 var geomtries = arc.GetGeomtry();
                                 foreach (var p in geomtries)
-                                {
-                                    var v = p;
-                                    brk.points.Add(v);
-                                }
+                                    brk.points.Add(p);
                             }
                             else
                                 brk.points.Add(new VMEPoint3d(thisVertex.X, thisVertex.Y, thisVertex.Z));
@@ -764,16 +760,16 @@ namespace PluginReader
                     breaklines.Add(brk);
                     break;
 
-                case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.MULTIGEOMETRY:
+                case GeometryType.MULTIGEOMETRY:
 
                     var geos = new List<Geometry>();
                     ExtractGeoms(geom, ref geos);
                     foreach (var geo in geos)
                     {
-                        geoType = (Vianova.Novapoint.Service.Geometry.GeometryType)geo.Type;
+                        geoType = (GeometryType)geo.Type;
                         switch (geoType)
                         {
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.POINT:
+                            case GeometryType.POINT:
                                 {
                                     var ptGeo = geo as NDAPI_Point;
 
@@ -806,26 +802,22 @@ namespace PluginReader
                                     pointfeatures.Add(pt);
                                 }
                                 break;
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.POLYLINE:
+                            case GeometryType.POLYLINE:
                                 {
                                     var polyline = geo as NDAPI_Polyline;
                                     var lineBrk = new VMEBreakline();
                                     lineBrk.renderAttrs = renderAttrs;
                                     lineBrk.SetFeatureTypeId(featureInfo);
                                     PolylineVertex lastVertex = new PolylineVertex();
-                                    foreach (PolylineVertex vertex in polyline.Vertices)
+                                    foreach (PolylineVertex thisVertex in polyline.Vertices)
                                     {
-                                        var thisVertex = vertex;
                                         const double EPSILON = 0.001;
                                         if (Math.Abs(lastVertex.Bulge) > EPSILON)
                                         {
                                             ArcUtil arc = ArcUtil.BulgeToArc(lastVertex, thisVertex);
                                             var geomtries = arc.GetGeomtry();
                                             foreach (var p in geomtries)
-                                            {
-                                                var v = p;
-                                                lineBrk.points.Add(v);
-                                            }
+                                                lineBrk.points.Add(p);
                                         }
                                         else
                                             lineBrk.points.Add(new VMEPoint3d(thisVertex.X, thisVertex.Y, thisVertex.Z));
@@ -840,18 +832,15 @@ namespace PluginReader
                                     breaklines.Add(lineBrk);
                                     break;
                                 }
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.DESIGNCURVE:
+                            case GeometryType.DESIGNCURVE:
                                 {
                                     var designcurve = geo as NDAPI_DesignCurve;
                                     var brkspl = new VMEBreakline();
                                     brkspl.renderAttrs = renderAttrs;
                                     brkspl.SetFeatureTypeId(featureInfo);
                                     brkspl.isDesignCurve = true;
-                                    foreach (var v in designcurve.ComputedCurve.Vertices)
-                                    {
-                                        var p = (PolylineVertex)v;
+                                    foreach (var p in designcurve.ComputedCurve.Vertices)
                                         brkspl.points.Add(new VMEPoint3d(p.X, p.Y, p.Z));
-                                    }
                                     brkspl.SetTypeInformation(attributes[1].Value, geoType);
                                     for (var i = 0; i < attributes.Count; i++)
                                         brkspl.featureData.Add(attributes[i].Key, attributes[i].Value);
@@ -862,7 +851,7 @@ namespace PluginReader
                                     designCurves.Add(brkspl);
                                     break;
                                 }
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.GRIDSURFACE:
+                            case GeometryType.GRIDSURFACE:
                                 {
                                     var gridsurf = geo as NDAPI_GridSurface;
                                     VMESurface geoSurface = new VMESurface();
@@ -978,7 +967,7 @@ namespace PluginReader
                                     surfaces.Add(geoSurface);
                                     break;
                                 }
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.TINSURFACE:
+                            case GeometryType.TINSURFACE:
                                 {
                                     var tinSurface = new VMESurface();
                                     tinSurface.renderAttrs = renderAttrs;
@@ -1061,7 +1050,7 @@ namespace PluginReader
                                     }
                                     break;
                                 }
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.BOUNDEDSURFACE:
+                            case GeometryType.BOUNDEDSURFACE:
                                 {
                                     var bndSurface = geo as NDAPI_BoundedSurface;
                                     var vmeArea = new VMEArea();
@@ -1109,16 +1098,16 @@ namespace PluginReader
                                         break;
                                     }
                                 }
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.ANNOTATION:
+                            case GeometryType.ANNOTATION:
                                 {
                                     var annotation = geo as NDAPI_Annotation;
                                     break;
                                 }
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.SOLID:
-                            case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.EXTRUSIONSOLID:
+                            case GeometryType.SOLID:
+                            case GeometryType.EXTRUSIONSOLID:
                                 {
                                     NDAPI_BoundedSolid boundedSolid = null;
-                                    if (geoType == (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.EXTRUSIONSOLID)
+                                    if (geoType == GeometryType.EXTRUSIONSOLID)
                                         boundedSolid = ((NDAPI_ExtrusionSolid)geo).Boundary;
                                     else
                                         boundedSolid = geo as NDAPI_BoundedSolid;
@@ -1200,9 +1189,9 @@ namespace PluginReader
                         }
                     }
                     break;
-                case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.ANNOTATION:
+                case GeometryType.ANNOTATION:
                     break;
-                case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.TINSURFACE:
+                case GeometryType.TINSURFACE:
                     {
                         var tinSurface = new VMESurface();
                         tinSurface.renderAttrs = renderAttrs;
@@ -1259,7 +1248,7 @@ namespace PluginReader
 
                         break;
                     }
-                case (Vianova.Novapoint.Service.Geometry.GeometryType)GeometryType.GRIDSURFACE:
+                case GeometryType.GRIDSURFACE:
                     {
                     }
                     break;
@@ -1290,7 +1279,7 @@ namespace PluginReader
                 if (task.Type == TaskType.TaskType_Type.CATEGORY)
                 {
                     if (path.StartsWith(task.Name + "/"))
-                        result = FindTask(path.Substring(task.Name.Length + 1), task as TaskType, subName);
+                        result = FindTask(path.Substring(task.Name.Length + 1), task, subName);
                     if (result != null)
                         return result;
 

@@ -31,7 +31,7 @@ namespace PluginReader
 
     public class ReadDCMProgressBarForm : Form, IProcessCallback
     {
-        private const uint MultiGeometryType = 65536u;
+        private const uint MultiGeometryType = (uint)GeometryType.MULTIGEOMETRY;
 
         private BackgroundWorker m_oWorker;
         private Vianova.Novapoint.Service.TaskType   selectedTask = null;

@@ -143,8 +143,7 @@ namespace VdcModuleCommon
             XmlSerializer x = new XmlSerializer(type);
             using (TextReader r = new StreamReader(fileName))
             {
-                object ress = x.Deserialize(r);
-                return ress;
+                return x.Deserialize(r);
             }
         }
 
@@ -807,8 +806,7 @@ namespace VdcModuleCommon
                                 if (!bGet) 
                                     element = iList[i];
                                 {
-                                    Type t = type;
-                                    ObjectIO(ref element, serializer, bGet, t, null, path, level + 1);
+                                    ObjectIO(ref element, serializer, bGet, type, null, path, level + 1);
                                     path.level = level;
                                 }
                                 if (bGet)
