@@ -61,20 +61,20 @@ namespace PluginReader
                 double length = 0.5 * bc / Math.Cos(0.5 * ac - 1.5707963267948966);
                 double radius = length; //it is the radius of arc              
 
-                double d21 = x2 - x1;
-                double d34 = y2 - y1;                               
+                double dx = x2 - x1;
+                double dy = y2 - y1;                               
              
-                double tan = d34 / d21; //tan(test) angular-point distance
+                double tan = dy / dx; //tan(test) angular-point distance
                 double angel = Math.Atan(tan);//tan(test) angle
-                if (Math.Sign(d34) == -1 && Math.Sign(d21) == -1)//add PI
+                if (Math.Sign(dy) == -1 && Math.Sign(dx) == -1)//add PI
                 {
                     angel = Math.PI + angel;
                 }
-                else if (Math.Sign(d34) == -1 && Math.Sign(d21) == 1)
+                else if (Math.Sign(dy) == -1 && Math.Sign(dx) == 1)
                 {
                     angel = Math.PI * 2.0 + angel;
                 }
-                else if (Math.Sign(d34) == 1 && Math.Sign(d21) == -1)
+                else if (Math.Sign(dy) == 1 && Math.Sign(dx) == -1)
                 {
                     angel = Math.PI + angel;
                 } 
@@ -103,35 +103,35 @@ namespace PluginReader
                 double CenY = y1 + length * Math.Sin(arc_angel);             
                 VMEPoint3d cenPoint = new VMEPoint3d(CenX, CenY, 0);
               
-                double d11 = x1 - CenX;
-                double d22 = x2 - CenX;
-                double d31 = y1 - CenY;
-                double d32 = y2 - CenY;
+                double dx1 = x1 - CenX;
+                double dx2 = x2 - CenX;
+                double dy1 = y1 - CenY;
+                double dy2 = y2 - CenY;
 
-                double testAngle1 = Math.Atan(d31 / d11);
-                double testAngle2 = Math.Atan(d32 / d22);
-                if (Math.Sign(d31) == -1 && Math.Sign(d11) == -1)//add PI
+                double testAngle1 = Math.Atan(dy1 / dx1);
+                double testAngle2 = Math.Atan(dy2 / dx2);
+                if (Math.Sign(dy1) == -1 && Math.Sign(dx1) == -1)//add PI
                 {
                     testAngle1 = Math.PI + testAngle1;
                 }
-                else if (Math.Sign(d31) == -1 && Math.Sign(d11) != -1)
+                else if (Math.Sign(dy1) == -1 && Math.Sign(dx1) != -1)
                 {
                     testAngle1 = Math.PI * 2.0 + testAngle1;
                 }
-                else if (Math.Sign(d11) == -1)
+                else if (Math.Sign(dx1) == -1)
                 {
                     testAngle1 = Math.PI + testAngle1;
                 }
 
-                if (Math.Sign(d32) == -1 && Math.Sign(d22) == -1)//add PI
+                if (Math.Sign(dy2) == -1 && Math.Sign(dx2) == -1)//add PI
                 {
                     testAngle2 = Math.PI + testAngle2;
                 }
-                else if (Math.Sign(d32) == -1 && Math.Sign(d22) != -1)
+                else if (Math.Sign(dy2) == -1 && Math.Sign(dx2) != -1)
                 {
                     testAngle2 = Math.PI * 2 + testAngle2;
                 }
-                else if (Math.Sign(d22) == -1)
+                else if (Math.Sign(dx2) == -1)
                 {
                     testAngle2 = Math.PI + testAngle2;
                 }

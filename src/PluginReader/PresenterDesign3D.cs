@@ -480,19 +480,19 @@ namespace PluginReader
                             {
                                 string texture;
                                 string material;
-                                Color ambient;
+                                Color color;
                                 Color diffuse;
                                 Color emission;
-                                int coutMode;
+                                int cutMode;
                                 bool bLoaded = featureGeo.GetAppearance(
-                                    out material,
-                                    out ambient,
                                     out texture,
-                                    out diffuse,
+                                    out color,
+                                    out material,
                                     out emission,
-                                    out coutMode);
-                                if (material.Length > 0)
-                                    featureGeo.SetTypeInformation(attributes[1].Value + "_" + Path.GetFileNameWithoutExtension(material), geoType);
+                                    out diffuse,
+                                    out cutMode);
+                                if (texture.Length > 0)
+                                    featureGeo.SetTypeInformation(attributes[1].Value + "_" + Path.GetFileNameWithoutExtension(texture), geoType);
                                 else
                                     featureGeo.SetTypeInformation(attributes[1].Value, geoType);
                             }
@@ -778,15 +778,15 @@ namespace PluginReader
                                     pt.SetFeatureTypeId(featureInfo);
                                     pt.mLocation = new Point3d(ptGeo.X, ptGeo.Y, ptGeo.Z);
 
-                                    string texture1 = string.Empty, texture2 = string.Empty, material = string.Empty;
-                                    Color color1 = Color.Empty, color2 = Color.Empty, color3 = Color.Empty;
+                                    string texture = string.Empty, material = string.Empty;
+                                    Color color = Color.Empty, emission = Color.Empty, diffuse = Color.Empty;
                                     int cutMode = 0;
-                                    bool loaded = pt.GetAppearance(out texture2, out color1, out texture1, out color2, out color3, out cutMode);
+                                    bool loaded = pt.GetAppearance(out texture, out color, out material, out emission, out diffuse, out cutMode);
 
                                     if (pt.GeoType == 1)//point symbol
                                     {
-                                        if (texture2.Length > 0)
-                                            pt.SetTypeInformation(attributes[1].Value + "_" + Path.GetFileNameWithoutExtension(texture2), geoType);
+                                        if (texture.Length > 0)
+                                            pt.SetTypeInformation(attributes[1].Value + "_" + Path.GetFileNameWithoutExtension(texture), geoType);
                                         else
                                             pt.SetTypeInformation(attributes[1].Value, geoType);
 
@@ -866,8 +866,8 @@ namespace PluginReader
                                     //Rows Columns
                                     var nGridSize = gridsurf.GridValues.Count;
                                     double alfa = Math.Atan2(gridsurf.DirectionVerter.Y, gridsurf.DirectionVerter.X);
-                                    double sAlfa = Math.Cos(alfa);
-                                    double cAlfa = Math.Sin(alfa);
+                                    double cosAlfa = Math.Cos(alfa);
+                                    double sinAlfa = Math.Sin(alfa);
                                     double x0 = 0; double y0 = 0;
                                     x0 = gridsurf.LowleftCorner.X;
                                     y0 = gridsurf.LowleftCorner.Y;
@@ -882,14 +882,14 @@ namespace PluginReader
                                         for (int icol = 1; icol < numCols; icol++)
                                         {
                                             VMEPoint3d p1 = new VMEPoint3d(); VMEPoint3d p2 = new VMEPoint3d(); VMEPoint3d p3 = new VMEPoint3d(); VMEPoint3d p4 = new VMEPoint3d();
-                                            p1.x = x0 + gridsurf.GridSize * (icol - 1) * sAlfa - gridsurf.GridSize * (irow - 1) * cAlfa;
-                                            p1.y = y0 + gridsurf.GridSize * (irow - 1) * sAlfa + gridsurf.GridSize * (icol - 1) * cAlfa;
-                                            p2.x = p1.x + gridsurf.GridSize * sAlfa;
-                                            p2.y = p1.y + gridsurf.GridSize * cAlfa;
-                                            p3.x = p1.x - gridsurf.GridSize * cAlfa;
-                                            p3.y = p1.y + gridsurf.GridSize * sAlfa;
-                                            p4.x = p2.x - gridsurf.GridSize * cAlfa;
-                                            p4.y = p2.y + gridsurf.GridSize * sAlfa;
+                                            p1.x = x0 + gridsurf.GridSize * (icol - 1) * cosAlfa - gridsurf.GridSize * (irow - 1) * sinAlfa;
+                                            p1.y = y0 + gridsurf.GridSize * (irow - 1) * cosAlfa + gridsurf.GridSize * (icol - 1) * sinAlfa;
+                                            p2.x = p1.x + gridsurf.GridSize * cosAlfa;
+                                            p2.y = p1.y + gridsurf.GridSize * sinAlfa;
+                                            p3.x = p1.x - gridsurf.GridSize * sinAlfa;
+                                            p3.y = p1.y + gridsurf.GridSize * cosAlfa;
+                                            p4.x = p2.x - gridsurf.GridSize * sinAlfa;
+                                            p4.y = p2.y + gridsurf.GridSize * cosAlfa;
                                             int index1 = (irow - 1) * numCols + icol - 1;
                                             int index2 = (irow - 1) * numCols + icol;
                                             int index3 = irow * numCols + icol - 1;
@@ -900,40 +900,40 @@ namespace PluginReader
                                                 p1.z = gridsurf.GridValues[index1];
                                                 p1.index = index1;
                                                 hashVpoints.Add(index1, p1);
-                                                Point ppp = new Point();
-                                                ppp.point = p1;
-                                                ppp.pointIndex = index1;
-                                                geoSurface.trianglePoints.Add(index1, ppp);
+                                                Point trianglePoint = new Point();
+                                                trianglePoint.point = p1;
+                                                trianglePoint.pointIndex = index1;
+                                                geoSurface.trianglePoints.Add(index1, trianglePoint);
                                             }
                                             if (!hashVpoints.ContainsKey(index2) && gridsurf.GridValues[index2] > -9000.0)
                                             {
                                                 p2.z = gridsurf.GridValues[index2];
                                                 p2.index = index2;
                                                 hashVpoints.Add(index2, p2);
-                                                Point ppp = new Point();
-                                                ppp.point = p2;
-                                                ppp.pointIndex = index2;
-                                                geoSurface.trianglePoints.Add(index2, ppp);
+                                                Point trianglePoint = new Point();
+                                                trianglePoint.point = p2;
+                                                trianglePoint.pointIndex = index2;
+                                                geoSurface.trianglePoints.Add(index2, trianglePoint);
                                             }
                                             if (!hashVpoints.ContainsKey(index3) && gridsurf.GridValues[index3] > -9000.0)
                                             {
                                                 p3.z = gridsurf.GridValues[index3];
                                                 p3.index = index3;
                                                 hashVpoints.Add(index3, p3);
-                                                Point ppp = new Point();
-                                                ppp.point = p3;
-                                                ppp.pointIndex = index3;
-                                                geoSurface.trianglePoints.Add(index3, ppp);
+                                                Point trianglePoint = new Point();
+                                                trianglePoint.point = p3;
+                                                trianglePoint.pointIndex = index3;
+                                                geoSurface.trianglePoints.Add(index3, trianglePoint);
                                             }
                                             if (!hashVpoints.ContainsKey(index4) && gridsurf.GridValues[index4] > -9000.0)
                                             {
                                                 p4.z = gridsurf.GridValues[index4];
                                                 p4.index = index4;
                                                 hashVpoints.Add(index4, p4);
-                                                Point ppp = new Point();
-                                                ppp.point = p4;
-                                                ppp.pointIndex = index4;
-                                                geoSurface.trianglePoints.Add(index4, ppp);
+                                                Point trianglePoint = new Point();
+                                                trianglePoint.point = p4;
+                                                trianglePoint.pointIndex = index4;
+                                                geoSurface.trianglePoints.Add(index4, trianglePoint);
                                             }
                                             numNIndex = 0;
                                             if (geoSurface.trianglePoints.ContainsKey(index1))
@@ -1081,13 +1081,13 @@ namespace PluginReader
                                             {
                                                 var vmeBrkLine = new VMEBreakline();
 
-                                                var outterRing = bndSurface.InnerRings[i] as NDAPI_Polyline;
+                                                var innerRing = bndSurface.InnerRings[i] as NDAPI_Polyline;
 
-                                                for (int j = 0; j < outterRing.Vertices.Count; j++)
+                                                for (int j = 0; j < innerRing.Vertices.Count; j++)
                                                 {
-                                                    var tmpv = new VMEPoint3d(outterRing.Vertices[j].X,
-                                                        outterRing.Vertices[j].Y,
-                                                        outterRing.Vertices[j].Z);
+                                                    var tmpv = new VMEPoint3d(innerRing.Vertices[j].X,
+                                                        innerRing.Vertices[j].Y,
+                                                        innerRing.Vertices[j].Z);
                                                     vmeBrkLine.points.Add(tmpv);
                                                 }
                                                 vmeArea.innerRings.Add(vmeBrkLine);
@@ -1489,13 +1489,13 @@ namespace PluginReader
             int index = iteratorIndex;
             if (index < surfaces.Count)
             {
-                var mesh = surfaces[index];
-                info = getSurfaceInfo(mesh);
-                groupName = mesh.FeatureTypeName;
-                sGUID = mesh.GeoGUID;
+                var surface = surfaces[index];
+                info = getSurfaceInfo(surface);
+                groupName = surface.FeatureTypeName;
+                sGUID = surface.GeoGUID;
                 groupType = GROUP_TYPE.SURFACE;
                 surfaceInfos[index] = infoIndex;
-                mesh.index = index;
+                surface.index = index;
                 iteratorIndex++;
                 infoIndex++;
                 return true;
@@ -1648,8 +1648,8 @@ namespace PluginReader
                     return null;
                 }
                 point = pointfeatures[iteratorIndex];
-                var meshName = point.FeatureTypeName;
-                group = groups.Find(g => g.selected && g.name.Equals(meshName));
+                var groupName = point.FeatureTypeName;
+                group = groups.Find(g => g.selected && g.name.Equals(groupName));
                 if (pointInfos.ContainsKey(iteratorIndex))
                     InfoIndex = pointInfos[iteratorIndex];
                 iteratorIndex++;
@@ -1696,13 +1696,13 @@ namespace PluginReader
         {
             if (iteratorIndex == 0)
             {
-                int a = 1;
+                int groupIndex = 1;
                 for (int i = 0; i < groups.Count; i++)
                 {
                     if (groups[i].selected)
                     {
-                        groups[i].groupIndex = a;
-                        a++;
+                        groups[i].groupIndex = groupIndex;
+                        groupIndex++;
                     }
                     else
                     {
