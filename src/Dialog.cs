@@ -514,17 +514,17 @@ namespace Controller
 
             DataRow row;
             row = _cutModeDt.NewRow();
-            row["CutValue"] = 0;
+            row["CutValue"] = (int)NovapointPlugin.CUT_MODE.NO_CUT;
             row["CutDescr"] = NovapointPlugin.ModelerServices._("No Cut");
             _cutModeDt.Rows.Add(row);
 
             row = _cutModeDt.NewRow();
-            row["CutValue"] = 1;
+            row["CutValue"] = (int)NovapointPlugin.CUT_MODE.CUT;
             row["CutDescr"] = NovapointPlugin.ModelerServices._("Cut");
             _cutModeDt.Rows.Add(row);
 
             row = _cutModeDt.NewRow();
-            row["CutValue"] = 2;
+            row["CutValue"] = (int)NovapointPlugin.CUT_MODE.WELD;
             row["CutDescr"] = NovapointPlugin.ModelerServices._("Weld");
             _cutModeDt.Rows.Add(row);
 

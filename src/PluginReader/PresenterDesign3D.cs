@@ -783,7 +783,7 @@ namespace PluginReader
                                     int cutMode = 0;
                                     bool loaded = pt.GetAppearance(out texture, out color, out material, out emission, out diffuse, out cutMode);
 
-                                    if (pt.GeoType == 1)//point symbol
+                                    if (pt.GeoType == (int)GeometryType.POINT)//point symbol
                                     {
                                         if (texture.Length > 0)
                                             pt.SetTypeInformation(attributes[1].Value + "_" + Path.GetFileNameWithoutExtension(texture), geoType);
